@@ -1,0 +1,3 @@
+namespace Raldatro.Framework.Caching.Library.BeITMemCached
+{
+}

@@ -1,0 +1,11 @@
+using System;
+using System.Runtime.CompilerServices;
+
+namespace Raldatro.Framework.Caching.Library.BeITMemCached
+{
+    public class MemcachedClientException : ApplicationException
+    {
+        public MemcachedClientException(string message) : base(message) { }
+        public MemcachedClientException(string message, Exception innerException) : base(message, innerException) { }
+    }
+}
