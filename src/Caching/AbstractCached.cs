@@ -1,5 +1,4 @@
 using Raldatro.Framework.Configuration;
-using Raldatro.Framework.Logging;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection;

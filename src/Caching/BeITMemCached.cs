@@ -1,3 +1,4 @@
+extern alias Signed;
 using System;
 using System.Web;
 using Raldatro.Framework.Caching.Library;

@@ -1,3 +1,4 @@
+extern alias Signed;
 using System;
 
 namespace Raldatro.Framework.Caching
