@@ -77,9 +77,7 @@ namespace Raldatro.Framework.Caching
 
         protected override void CachedSet(TInput input, CachedValue value, ulong unique)
         {
-            // Items.Add throws if the key is already present, unlike CachedAdd, which checks
-            // first.
-            HttpContext.Current.Items.Add(this.CreateKey(input), value);
+            HttpContext.Current.Items[this.CreateKey(input)] = value;
         }
 
         private static object _Locker = new object();

@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Web;
+using Raldatro.Framework.Caching;
+using Xunit;
+
+namespace Raldatro.Framework.Tests
+{
+    public class WebItemCachedTests
+    {
+        private readonly string Id = Guid.NewGuid().ToString();
+
+        private static void NewRequest()
+        {
+            HttpContext.Current = new HttpContext(new HttpRequest(string.Empty, "http://localhost/", string.Empty), new HttpResponse(new StringWriter()));
+        }
+
+        [Fact]
+        public void GetLoadsOncePerRequestThenFromSecondLevel()
+        {
+            var cache = new WebItemCached<string, string>(new InProcessCached<string, string>());
+            var calls = 0;
+            Func<string, string> load = x => { calls++; return "value"; };
+            NewRequest();
+            cache.Get(this.Id, load);
+            Assert.Equal("value", cache.Get(this.Id, load));
+
+            NewRequest();
+            Assert.Equal("value", cache.Get(this.Id, load));
+            Assert.Equal(1, calls);
+        }
+
+        [Fact]
+        public void SetAfterGetReplacesAndRemoveDrops()
+        {
+            var cache = new WebItemCached<string, string>();
+            NewRequest();
+            cache.Get(this.Id, x => "old");
+            cache.Set(this.Id, "new", 0);
+            Assert.Equal("new", cache.Get(this.Id, x => "loaded"));
+
+            cache.Remove(this.Id);
+            Assert.Equal("loaded", cache.Get(this.Id, x => "loaded"));
+
+            NewRequest();
+            Assert.Equal("again", cache.Get(this.Id, x => "again"));
+        }
+    }
+}
