@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using Raldatro.Framework.Caching;
+using Raldatro.Framework.Caching.Library.BeITMemCached;
 using Xunit;
 
 namespace Raldatro.Framework.Tests
@@ -45,6 +47,17 @@ namespace Raldatro.Framework.Tests
             cache.Get(this.Id, x => new Order { Name = "fourth" });
             cache.Remove(this.Id);
             Assert.Equal("fifth", cache.Get(this.Id, x => new Order { Name = "fifth" }).Name);
+        }
+
+        [Fact]
+        public void ServerErrorRaisesAndLaterCallsStillWork()
+        {
+            var cache = new BeITMemCached<string, Order>();
+            // Far past memcached's 1 MB item limit even when compressed.
+            var tooLarge = string.Concat(Enumerable.Range(0, 100000).Select(i => Guid.NewGuid().ToString("N")));
+            Assert.Throws<MemcachedClientException>(() => cache.Add(this.Id, new Order { Name = tooLarge }));
+
+            Assert.Equal("small", cache.Get(this.Id, x => new Order { Name = "small" }).Name);
         }
     }
 }

@@ -12,6 +12,11 @@ namespace Raldatro.Framework.Tests
 
         private static void NewRequest()
         {
+            // The application's paths, which an ASP.NET host sets: without them Mono's web
+            // configuration, which HttpRuntime.Cache reads while this made-up request is current,
+            // fails.
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
             HttpContext.Current = new HttpContext(new HttpRequest(string.Empty, "http://localhost/", string.Empty), new HttpResponse(new StringWriter()));
         }
 
