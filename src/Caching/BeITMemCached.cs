@@ -36,7 +36,7 @@ namespace Raldatro.Framework.Caching
             {
                 value.Value = Signed.ServiceStack.Text.JsonSerializer.DeserializeFromString<TOutput>(result);
             }
-            catch (FormatException) { value.HasValue = false; }
+            catch (FormatException) { return null; }
 
             return value;
         }

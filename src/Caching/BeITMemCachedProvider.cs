@@ -2,13 +2,13 @@ using Raldatro.Framework.Caching.Library;
 using Raldatro.Framework.Configuration;
 using System;
 using Raldatro.Framework.Caching.Library.BeITMemCached;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 
 namespace Raldatro.Framework.Caching
 {
     internal class BeITMemCachedProvider
     {
-        private static Dictionary<string, MemcachedClient> _memcachedCollection = new Dictionary<string, MemcachedClient>();
+        private static ConcurrentDictionary<string, MemcachedClient> _memcachedCollection = new ConcurrentDictionary<string, MemcachedClient>();
         public static MemcachedClient GetMemcached(Type type)
         {
             var key = type.FullName;
@@ -26,7 +26,7 @@ namespace Raldatro.Framework.Caching
                         mc.MinPoolSize = 5;
                         mc.MaxPoolSize = 100;
 
-                        _memcachedCollection.Add(key, mc);
+                        _memcachedCollection.TryAdd(key, mc);
                     }
                 }
             }

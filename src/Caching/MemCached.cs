@@ -42,7 +42,7 @@ namespace Raldatro.Framework.Caching
             {
                 value.Value = Signed.ServiceStack.Text.JsonSerializer.DeserializeFromString<TOutput>(result);
             }
-            catch (FormatException) { value.HasValue = false; }
+            catch (FormatException) { return null; }
 
             return value;
         }

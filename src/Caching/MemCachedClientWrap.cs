@@ -29,9 +29,11 @@ namespace Raldatro.Framework.Caching
         private string CreateHashString(string source)
         {
             //SHA256加密
-            SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider();
-            byte[] KeyBytes = sha256.ComputeHash(Encoding.Default.GetBytes(source));
-            return BitConverter.ToString(KeyBytes).Replace("-", "");
+            using (SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider())
+            {
+                byte[] KeyBytes = sha256.ComputeHash(Encoding.UTF8.GetBytes(source));
+                return BitConverter.ToString(KeyBytes).Replace("-", "");
+            }
         }
 
         /// <summary>

@@ -3,14 +3,14 @@ using Enyim.Caching.Configuration;
 using Enyim.Caching.Memcached;
 using Raldatro.Framework.Configuration;
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Net;
 
 namespace Raldatro.Framework.Caching
 {
     internal class MemCachedProvider
     {
-        private static Dictionary<string, IMemcachedClient> _memcachedCollection = new Dictionary<string, IMemcachedClient>();
+        private static ConcurrentDictionary<string, IMemcachedClient> _memcachedCollection = new ConcurrentDictionary<string, IMemcachedClient>();
         public static IMemcachedClient GetMemcached(Type type)
         {
             var key = type.FullName;
@@ -38,7 +38,7 @@ namespace Raldatro.Framework.Caching
                         }
                         MemcachedClient mc = new MemcachedClient(config);
 
-                        _memcachedCollection.Add(key, mc);
+                        _memcachedCollection.TryAdd(key, mc);
                     }
                 }
             }

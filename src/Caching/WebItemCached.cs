@@ -14,11 +14,6 @@ namespace Raldatro.Framework.Caching
         private ICached<TInput, TOutput> Cached { get; set; }
 
         /// <summary>
-        /// 参数内嵌其他缓存的数据获取函数
-        /// </summary>
-        private Func<TInput, TOutput> ParameterGetDataFunc { get; set; }
-
-        /// <summary>
         /// 请求缓存-实例化
         /// </summary>
         public WebItemCached()
@@ -37,20 +32,17 @@ namespace Raldatro.Framework.Caching
             this.Cached = cached;
         }
 
-        private TOutput GetCachedDataFunc(TInput input)
+        private TOutput GetCachedDataFunc(TInput input, Func<TInput, TOutput> getDataFunc)
         {
-            return this.Cached.Get(input, this.ParameterGetDataFunc);
+            return this.Cached.Get(input, getDataFunc);
         }
 
         public override TOutput Get(TInput input, Func<TInput, TOutput> getDataFunc)
         {
-            // Stored on the instance, so two overlapping Get calls on one shared instance
-            // overwrite each other's function.
-            this.ParameterGetDataFunc = getDataFunc;
-
             // The base class sees the wrapper as its loader, so a request-level miss asks the
-            // second-level cache, and only a miss there runs the caller's function.
-            return base.Get(input, this.GetCachedDataFunc);
+            // second-level cache, and only a miss there runs the caller's function; the function
+            // goes with the call, so overlapping calls on one shared instance keep their own.
+            return base.Get(input, x => this.GetCachedDataFunc(x, getDataFunc));
         }
 
         /// <summary>

@@ -59,5 +59,15 @@ namespace Raldatro.Framework.Tests
 
             Assert.Equal("small", cache.Get(this.Id, x => new Order { Name = "small" }).Name);
         }
+
+        [Fact]
+        public void KeyPastTheServersLimitInBytesIsHashed()
+        {
+            var cache = new BeITMemCached<string, Order>();
+            // 100 characters, but 300 bytes in UTF-8: past memcached's 250-byte key limit.
+            var id = new string('订', 100) + this.Id;
+            cache.Get(id, x => new Order { Name = "first" });
+            Assert.Equal("first", cache.Get(id, x => null).Name);
+        }
     }
 }

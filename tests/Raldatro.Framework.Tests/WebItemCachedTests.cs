@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Web;
 using Raldatro.Framework.Caching;
 using Xunit;
@@ -49,6 +52,25 @@ namespace Raldatro.Framework.Tests
 
             NewRequest();
             Assert.Equal("again", cache.Get(this.Id, x => "again"));
+        }
+
+        [Fact]
+        public void OverlappingGetsOnOneInstanceEachRunTheirOwnFunction()
+        {
+            var cache = new WebItemCached<string, string>();
+            var start = new Barrier(2);
+            var wrong = 0;
+            Task.WaitAll(Enumerable.Range(0, 2).Select(t => Task.Factory.StartNew(() =>
+            {
+                NewRequest();
+                start.SignalAndWait();
+                for (int i = 0; i < 10000; i++)
+                {
+                    if (cache.Get(this.Id + t + ":" + i, x => t.ToString()) != t.ToString())
+                        Interlocked.Increment(ref wrong);
+                }
+            }, TaskCreationOptions.LongRunning)).ToArray());
+            Assert.Equal(0, wrong);
         }
     }
 }

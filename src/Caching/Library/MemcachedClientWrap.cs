@@ -32,9 +32,11 @@ namespace Raldatro.Framework.Caching.Library
         private string CreateHashString(string source)
         {
             //SHA256加密
-            SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider();
-            byte[] KeyBytes = sha256.ComputeHash(Encoding.Default.GetBytes(source));
-            return BitConverter.ToString(KeyBytes).Replace("-", "");
+            using (SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider())
+            {
+                byte[] KeyBytes = sha256.ComputeHash(Encoding.UTF8.GetBytes(source));
+                return BitConverter.ToString(KeyBytes).Replace("-", "");
+            }
         }
 
         /// <summary>
@@ -44,8 +46,9 @@ namespace Raldatro.Framework.Caching.Library
         /// <returns>不超长或不包含非法字符的key</returns>
         private string FixKey(string key)
         {
+            //Key小于250字节
             //key不能使用空格和控制字符（ASCII码小于32）
-            if (key.Length > 250)
+            if (Encoding.UTF8.GetByteCount(key) > 250)
             {
                 //如果key的长度超过限制，将key加密成新字符
                 return CreateHashString(key);

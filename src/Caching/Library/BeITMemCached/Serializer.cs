@@ -41,7 +41,7 @@ namespace Raldatro.Framework.Caching.Library.BeITMemCached
             {
                 // Requires 64bits to hold integer function DateTime.ToBinary() 
                 // From .Net documentation: [ToBinary()] return some higher bits are set, so it does not appear that this value can be safely cast to Int32.
-                serializedValue = BitConverter.GetBytes(((DateTime)value).Ticks);
+                serializedValue = BitConverter.GetBytes(((DateTime)value).ToBinary());
                 type = SerializedType.Datetime;
             }
             else if (value is bool)
@@ -161,7 +161,7 @@ namespace Raldatro.Framework.Caching.Library.BeITMemCached
                     deserializedValue = Encoding.UTF8.GetString(bytes);
                     break;
                 case SerializedType.Datetime:
-                    deserializedValue = new DateTime(BitConverter.ToInt64(bytes, 0));
+                    deserializedValue = DateTime.FromBinary(BitConverter.ToInt64(bytes, 0));
                     break;
                 case SerializedType.Bool:
                     deserializedValue = bytes[0] == 1 ? true : false;
