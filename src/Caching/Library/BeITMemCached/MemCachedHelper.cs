@@ -1,3 +1,0 @@
-namespace Raldatro.Framework.Caching.Library.BeITMemCached
-{
-}
