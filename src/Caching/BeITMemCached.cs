@@ -53,7 +53,7 @@ namespace Raldatro.Framework.Caching
             MC.Delete(key);
         }
 
-        private string GetContext(CachedValue value)
+        private string GetContent(CachedValue value)
         {
             if (!value.HasValue)
                 return string.Empty;
@@ -64,7 +64,7 @@ namespace Raldatro.Framework.Caching
         protected override void CachedSet(TInput input, CachedValue value, ulong unique)
         {
             var key = CreateKey(input);
-            if (MC.CheckAndSet(key, GetContext(value), unique) != MemcachedClient.CasResult.Stored)
+            if (MC.CheckAndSet(key, GetContent(value), unique) != MemcachedClient.CasResult.Stored)
             {
                 MC.Delete(key);
             }
@@ -72,7 +72,7 @@ namespace Raldatro.Framework.Caching
 
         protected override void CachedAdd(string key, CachedValue value)
         {
-            MC.Add(key, GetContext(value));
+            MC.Add(key, GetContent(value));
         }
     }
 }

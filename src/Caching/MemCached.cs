@@ -73,7 +73,7 @@ namespace Raldatro.Framework.Caching
         /// </summary>
         /// <param name="value">被索引的值</param>
         /// <returns>无值时为空字符串，否则为JSON字符串</returns>
-        private string GetContext(CachedValue value)
+        private string GetContent(CachedValue value)
         {
             if (!value.HasValue)
                 return string.Empty;
@@ -90,7 +90,7 @@ namespace Raldatro.Framework.Caching
         protected override void CachedSet(TInput input, CachedValue value, UInt64 unique)
         {
             var key = CreateKey(input);
-            if (!Client.CheckAndSet(key, GetContext(value), unique))
+            if (!Client.CheckAndSet(key, GetContent(value), unique))
             {
                 Client.Delete(key);
             }
@@ -103,7 +103,7 @@ namespace Raldatro.Framework.Caching
         /// <param name="value">要被索引的值</param>
         protected override void CachedAdd(string key, CachedValue value)
         {
-            Client.Add(key, GetContext(value));
+            Client.Add(key, GetContent(value));
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Raldatro.Framework.Caching
         /// <summary>
         /// 默认单例
         /// </summary>
-        public readonly static NullCached<TInput, TOutput> Intance = new NullCached<TInput, TOutput>();
+        public readonly static NullCached<TInput, TOutput> Instance = new NullCached<TInput, TOutput>();
 
         /// <summary>
         /// Returning null means every lookup misses, so the base class always falls through to the

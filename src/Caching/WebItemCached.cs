@@ -20,7 +20,7 @@ namespace Raldatro.Framework.Caching
         {
             // With no second-level cache, a miss goes through the null cache straight to the data
             // function.
-            this.Cached = NullCached<TInput, TOutput>.Intance;
+            this.Cached = NullCached<TInput, TOutput>.Instance;
         }
 
         /// <summary>
