@@ -153,9 +153,7 @@ namespace Raldatro.Framework.Infrastructure
             var right = Expression.Constant(value);
 
             var bodyExpression = Expression.Equal(property, right);
-            var p = Expression.Lambda<Func<TEntity, bool>>(bodyExpression, param);
-
-            return p;
+            return Expression.Lambda<Func<TEntity, bool>>(bodyExpression, param);
         }
 
         /// <summary>

@@ -1,14 +1,9 @@
-using Raldatro.Framework;
 using Raldatro.Framework.Caching;
 using System;
-using System.Collections.Generic;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Linq;
 using System.Reflection;
-using System.Web;
-using System.Linq;
-using System.ComponentModel.Design;
 using Raldatro.Framework.Util;
 
 namespace Raldatro.Framework.Infrastructure

@@ -133,24 +133,24 @@ namespace Raldatro.Framework.Infrastructure
         {
         }
 
-        protected override void CachedInsert(Raldatro.Framework.Caching.ICached<TInput, TOutput> cached, CacheUpdateData<TInput, TOutput> data)
+        protected override void CachedInsert(ICached<TInput, TOutput> cached, CacheUpdateData<TInput, TOutput> data)
         {
             // The eraser treats every kind of change the same way and removes the key, so the next
             // read reloads it from the data store.
             cached.Remove(data.Id);
         }
 
-        protected override void CachedUpdate(Raldatro.Framework.Caching.ICached<TInput, TOutput> cached, CacheUpdateData<TInput, TOutput> data)
+        protected override void CachedUpdate(ICached<TInput, TOutput> cached, CacheUpdateData<TInput, TOutput> data)
         {
             cached.Remove(data.Id);
         }
 
-        protected override void CachedDelete(Raldatro.Framework.Caching.ICached<TInput, TOutput> cached, CacheUpdateData<TInput, TOutput> data)
+        protected override void CachedDelete(ICached<TInput, TOutput> cached, CacheUpdateData<TInput, TOutput> data)
         {
             cached.Remove(data.Id);
         }
 
-        protected override void CachedRefresh(Raldatro.Framework.Caching.ICached<TInput, TOutput> cached, CacheUpdateData<TInput, TOutput> data)
+        protected override void CachedRefresh(ICached<TInput, TOutput> cached, CacheUpdateData<TInput, TOutput> data)
         {
             cached.Remove(data.Id);
         }
@@ -165,26 +165,26 @@ namespace Raldatro.Framework.Infrastructure
         {
         }
 
-        protected override void CachedInsert(Raldatro.Framework.Caching.ICached<TInput, TOutput> cached, CacheUpdateData<TInput, TOutput> data)
+        protected override void CachedInsert(ICached<TInput, TOutput> cached, CacheUpdateData<TInput, TOutput> data)
         {
             // Inserts are removed rather than set, so any cached null from an earlier miss is
             // cleared.
             cached.Remove(data.Id);
         }
 
-        protected override void CachedUpdate(Raldatro.Framework.Caching.ICached<TInput, TOutput> cached, CacheUpdateData<TInput, TOutput> data)
+        protected override void CachedUpdate(ICached<TInput, TOutput> cached, CacheUpdateData<TInput, TOutput> data)
         {
             // Only updates write the new value, using the unique read before the change as the
             // write condition.
             cached.Set(data.Id, data.Value, data.Unique);
         }
 
-        protected override void CachedDelete(Raldatro.Framework.Caching.ICached<TInput, TOutput> cached, CacheUpdateData<TInput, TOutput> data)
+        protected override void CachedDelete(ICached<TInput, TOutput> cached, CacheUpdateData<TInput, TOutput> data)
         {
             cached.Remove(data.Id);
         }
 
-        protected override void CachedRefresh(Raldatro.Framework.Caching.ICached<TInput, TOutput> cached, CacheUpdateData<TInput, TOutput> data)
+        protected override void CachedRefresh(ICached<TInput, TOutput> cached, CacheUpdateData<TInput, TOutput> data)
         {
             cached.Remove(data.Id);
         }

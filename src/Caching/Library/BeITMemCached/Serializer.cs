@@ -164,7 +164,7 @@ namespace Raldatro.Framework.Caching.Library.BeITMemCached
                     deserializedValue = DateTime.FromBinary(BitConverter.ToInt64(bytes, 0));
                     break;
                 case SerializedType.Bool:
-                    deserializedValue = bytes[0] == 1 ? true : false;
+                    deserializedValue = bytes[0] == 1;
                     break;
                 case SerializedType.Byte:
                     deserializedValue = bytes[0];
